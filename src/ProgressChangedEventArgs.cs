@@ -11,7 +11,7 @@ namespace TORREBEX.WPF.Update
         /// Carries file and byte progress together so one event updates both the per-file and
         /// overall views.
         /// </summary>
-        public ProgressChangedEventArgs(int currentFileId, long oneFileProcess, long allFileProcess, string errorInfo)
+        public ProgressChangedEventArgs(int currentFileId, long oneFileProcess, long allFileProcess, string errorInfo = null)
         {
             CurrentFileId   = currentFileId;
             OneFileProcess  = oneFileProcess;
