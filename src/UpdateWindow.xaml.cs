@@ -62,7 +62,7 @@ namespace TORREBEX.WPF.Update
 
         public int RetryCountDown { get; internal set; }
 
-        public bool TopMost { get; internal set; }
+        public bool TopMost { get { return Topmost; } internal set { Topmost = value; } }
 
 
         System.Collections.Generic.List<TORREBEX.Communication.T2UpdateFileInfo> updateFilelist = new System.Collections.Generic.List<TORREBEX.Communication.T2UpdateFileInfo>();
@@ -1076,6 +1076,10 @@ namespace TORREBEX.WPF.Update
 
                 if( WebUpdater.IsQuickComparison )
                 {
+                    BackUpHelper.BackEndEvent += BackUpHelper_BackEndEvent;
+
+                    BackUpHelper.BackUp(WebUpdater);
+
                     WebUpdater.UpdateFiles();
                 }
                 else
@@ -1095,7 +1099,7 @@ namespace TORREBEX.WPF.Update
 
             string msg = "";
 
-            string checkfilename = Path.GetFileName(Assembly.GetExecutingAssembly().FullName);
+            string checkfilename = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
 
             string checkconfigfilename = checkfilename + ".config";
 
@@ -1622,8 +1626,8 @@ namespace TORREBEX.WPF.Update
 
 
         /// <summary>
-        /// Every Success update raises _successFileCount, even for a row that was already
-        /// successful. Marking the same file twice therefore inflates the status count.
+        /// A row raises _successFileCount only when it first turns Success, so marking the same
+        /// file twice does not count it twice.
         /// </summary>
         private void UpdateData(int fileId, UpdateState state, string comment)
         {
@@ -1631,13 +1635,15 @@ namespace TORREBEX.WPF.Update
 
             if (file != null)
             {
+                bool counted = file.FileStatus == UpdateState.Success;
+
                 file.FileStatus = state;
 
                 file.Comment = comment;
 
                 Dispatcher.Invoke(new Action(()=> FileInfoGrid.ScrollIntoView(file)));
 
-                if (state == UpdateState.Success)
+                if (state == UpdateState.Success && !counted)
                 {
                     _successFileCount++;
 

@@ -73,7 +73,7 @@ namespace TORREBEX.WPF.Update
         }
         public bool TopMost
         {
-            get; internal set;
+            get { return Topmost; } internal set { Topmost = value; }
         }
 
         private string _updateStatusNoticeFormat = "";

@@ -203,6 +203,9 @@ namespace TORREBEX.WPF.Update {
         public void Restart(string language, string umFilename, string appExecutablePath, string logDir, string parameters) {
             string log_str = string.Empty;
             string method = module + "Updater.Restart(string, string, string, string)";
+            string relativeDir;
+            if (NeedUpdateManagerTool(umFilename, out relativeDir))
+                UpdateManagerTool(relativeDir, umFilename);
             // The manager tool is looked up next to this assembly, not next to AppExepath.
             string curAssemblyDir = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).Directory.FullName; //本程序运行目录
             if (!curAssemblyDir.EndsWith("\\")) curAssemblyDir += "\\";

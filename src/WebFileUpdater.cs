@@ -40,6 +40,7 @@ namespace TORREBEX.WPF.Update
         /// </summary>
         public void Update()
         {
+            Update(Thread.CurrentThread.CurrentUICulture.Name);
         }
 
         /// <summary>
@@ -1156,7 +1157,7 @@ namespace TORREBEX.WPF.Update
             }
             if (file.Compressed)
             {
-                fileName = file.FileName + ZipFilePostfix;
+                fileName = fileName + ZipFilePostfix;
             }
             uri = new Uri(url + Uri.EscapeDataString(subAddr + fileName));
             return uri;
@@ -1191,7 +1192,7 @@ namespace TORREBEX.WPF.Update
                 {
                     Directory.CreateDirectory(dirp);
                 }
-                df.AddDown(uri, dirp, file.FileId, file.FileName + ZipFilePostfix);
+                df.AddDown(uri, dirp, file.FileId, file.Compressed ? file.FileName + ZipFilePostfix : file.FileName);
             }
             return df;
         }
@@ -1419,6 +1420,7 @@ namespace TORREBEX.WPF.Update
 
                         //拉下的文件没有下载成功
                         Log.LogError("file download fail" + file.FileName, null);
+                        OnUpdateErrored(EventArgs.Empty);
                         return;
                     }
 
