@@ -373,7 +373,7 @@ namespace TORREBEX.WPF.Update
                             if (!isQuickComparison)
                             {
                                 //校验下载的文件
-                                if (PublicM.CheckFileHash(filePath, item, UpdateInfo.DigestAlgorithm))
+                                if (PublicM.CheckFileHash(filePath, item, updateInfo.DigestAlgorithm))
                                 {
                                     updateInfo.Files.RemoveAt(i);
                                     i--;

@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Threading;
 using TORREBEX.Tools;
 
+// Tests share static state (the thread pool, BackUpHelper, config files beside the program).
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TORREBEX.WPF.Update.Tests
 {
     /// <summary>
@@ -22,10 +25,7 @@ namespace TORREBEX.WPF.Update.Tests
 
         public TestServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            Url = ClosedUrl();
             _listener.Prefixes.Add(Url);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -59,6 +59,16 @@ namespace TORREBEX.WPF.Update.Tests
                 FileId = id, FileName = name, FilePath = filePath, SubPath = subPath, FileSize = data.Length,
                 FileMd5 = Hex(MD5.Create().ComputeHash(data)), FileSm3 = Hex(sm3Hash)
             };
+        }
+
+        /// <summary>A port on this machine that nothing listens on.</summary>
+        public static string ClosedUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            return url;
         }
 
         public static string Hex(byte[] hash) => BitConverter.ToString(hash).Replace("-", "");
