@@ -18,7 +18,7 @@ namespace TORREBEX.WPF.Update
             string language = e.Args.Length > 0 ? e.Args[0] : Thread.CurrentThread.CurrentUICulture.Name;
             string parameters = e.Args.Length > 1 ? string.Join(" ", e.Args.Skip(1)) : "null";
             string appExePath = AppconfigManager.GetAppSetting("AppExePath", "");
-            string logDir = AppDomain.CurrentDomain.BaseDirectory + "Log";
+            string logDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
             try
             {
                 string configFile = AppconfigManager.GetAppSetting("T2ConfigFile", "");
