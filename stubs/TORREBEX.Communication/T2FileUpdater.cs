@@ -39,7 +39,6 @@ namespace TORREBEX.Communication
         private const int ErrorCopyFailed = -3;
         private readonly string _serverPath;
         private readonly string _filterDir;
-        private OnRecvFileListEventHandler _onReceiveFileList;
 
         public T2FileUpdater(string serverPath, string scanPath, string savePath, string filterDir, string deleteListName)
         {
@@ -75,8 +74,8 @@ namespace TORREBEX.Communication
         /// <summary>The server pushes the current list to each new subscriber.</summary>
         public event OnRecvFileListEventHandler OnReceiveFileList
         {
-            add { _onReceiveFileList += value; value(this, LastUpdateFilelist); }
-            remove { _onReceiveFileList -= value; }
+            add { value(this, LastUpdateFilelist); }
+            remove { }
         }
 
         public event OnProgressChangeEventHandler OnProgressChange;
