@@ -17,7 +17,7 @@ namespace TORREBEX.WPF.Update
             base.OnStartup(e);
             string language = e.Args.Length > 0 ? e.Args[0] : Thread.CurrentThread.CurrentUICulture.Name;
             string parameters = e.Args.Length > 1 ? string.Join(" ", e.Args.Skip(1)) : "null";
-            string appExePath = AppconfigManager.GetAppSetting("AppExePath", "");
+            string appExePath = FullPath(AppconfigManager.GetAppSetting("AppExePath", ""));
             string logDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
             try
             {
@@ -35,10 +35,10 @@ namespace TORREBEX.WPF.Update
                     var updater = new WebFileUpdater
                     {
                         ServerAddr = AppconfigManager.GetAppSetting("ServerAddr", ""),
-                        WorkingPath = AppconfigManager.GetAppSetting("WorkingPath", AppDomain.CurrentDomain.BaseDirectory),
-                        DownloadPath = AppconfigManager.GetAppSetting("DownloadPath", ""),
+                        WorkingPath = FullPath(AppconfigManager.GetAppSetting("WorkingPath", "")),
+                        DownloadPath = FullPath(AppconfigManager.GetAppSetting("DownloadPath", "")),
                         AppExePath = appExePath,
-                        FileVersionPath = AppconfigManager.GetAppSetting("FileVersionPath", ""),
+                        FileVersionPath = FullPath(AppconfigManager.GetAppSetting("FileVersionPath", "")),
                         IsQuickComparison = AppconfigManager.GetAppSetting("IsQuickComparison", false),
                         IsUsePrivateCode = AppconfigManager.GetAppSetting("IsUsePrivateCode", false),
                         IsUseSeparateFile = AppconfigManager.GetAppSetting("IsUseSeparateFile", false),
@@ -50,7 +50,7 @@ namespace TORREBEX.WPF.Update
                     updater.UpdateInfoReceived += (s, args) => received.Set();
                     updater.GetUpdateFileListAsyn();
                     received.WaitOne();
-                    if (updater.NeedUpdate)
+                    if (updater.NeedUpdate && !updater.HasFileListError)
                     {
                         updater.Update(language);
                         updater.Restart(language, appExePath, logDir, updater.FileVersionPath, parameters);
@@ -62,6 +62,12 @@ namespace TORREBEX.WPF.Update
                 LogHelper.LogUpgrade.LogException(ex);
             }
             Shutdown();
+        }
+
+        /// <summary>相对路径从本程序所在目录算起，完整路径不变。</summary>
+        private static string FullPath(string path)
+        {
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
         }
     }
 }
