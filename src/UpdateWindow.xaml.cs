@@ -1001,12 +1001,10 @@ namespace TORREBEX.WPF.Update
             {
                 needUpdateFilelist.Clear();
 
-                int j = 0;
-
                 // In Files, the rows of deleteFilelist come first and the rows of updateFilelist
                 // follow in the same order, as InitUpdate lays them out. This is why the first
-                // deleteFilelist.Count rows are skipped, and why j walks updateFilelist only for
-                // checked rows. Changing the row order in InitUpdate breaks this pairing.
+                // deleteFilelist.Count rows are skipped, and why row i pairs with
+                // updateFilelist[i - deleteFilelist.Count]. Changing the row order in InitUpdate breaks this pairing.
                 for (int i = 0; i < Files.Count; i++)
                 {
                     if (i < deleteFilelist.Count)
@@ -1017,7 +1015,7 @@ namespace TORREBEX.WPF.Update
                     {
                         if (Files[i].Update)
                         {
-                            needUpdateFilelist.Add(updateFilelist[j++]);
+                            needUpdateFilelist.Add(updateFilelist[i - deleteFilelist.Count]);
                         }
                     }
                 }
