@@ -180,7 +180,6 @@ namespace TORREBEX.WPF.Update
                 if (BackCount == webFileUpdater.UpdateInfo.Files.Count())
                 {
                     IsBackUpOver = true;
-                    BackEndEvent.Invoke(new object(), new EventArgs());
 
                     return;
                 }

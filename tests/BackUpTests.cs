@@ -12,14 +12,15 @@ namespace TORREBEX.WPF.Update.Tests
         // The path BackUpHelper reads; under the test host the base folder has no trailing separator.
         private static readonly string ConfigFile = AppDomain.CurrentDomain.BaseDirectory + "TORREBEX.WPF.UpdateManager.exe.config";
 
-        /// <summary>Runs a backup with the given backupMode in the program's config; returns the backed-up files, or null when no BackEndEvent came.</summary>
+        /// <summary>Runs a backup with the given backupMode in the program's config; returns the backed-up files, or null when no BackEndEvent came; more than one BackEndEvent fails.</summary>
         private static string[] BackUp(int mode, WebFileUpdater updater)
         {
             var original = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
             var backupName = "backup-" + Guid.NewGuid().ToString("N");
             var backupFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, backupName);
             var raised = new ManualResetEvent(false);
-            EventHandler<EventArgs> handler = (s, e) => raised.Set();
+            int raisedCount = 0;
+            EventHandler<EventArgs> handler = (s, e) => { Interlocked.Increment(ref raisedCount); raised.Set(); };
             BackUpHelper.BackEndEvent += handler;
             try
             {
@@ -30,6 +31,8 @@ namespace TORREBEX.WPF.Update.Tests
                     Assert.False(Directory.Exists(backupFolder));
                     return null;
                 }
+                Thread.Sleep(500);
+                Assert.Equal(1, raisedCount); // UpdateWindow.BackClose runs once per event
                 var root = BackUpHelper.BackUpPath + Path.DirectorySeparatorChar;
                 return Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(f => f.Substring(root.Length)).OrderBy(f => f).ToArray();
             }
