@@ -1175,18 +1175,15 @@ namespace TORREBEX.WPF.Update
                     Log.LogError("file path out of update folder: " + file.FilePath + "\\" + file.FileName, null);
                     continue;
                 }
+                if (file.Status == FileStatus.Removed)
+                {
+                    // 删除的文件不下载：主程序结束后由 Restart 经 DeleteWaitFiles 删除
+                    WaitDeleteFiles.Add(file);
+                    OnProcessChanged(new ProgressChangedEventArgs(file.FileId, 100, 0));
+                    continue;
+                }
                 string filePath = Path.Combine(DownloadPath, file.FilePath, file.FileName);
-                string uri;
-                if (file.Compressed)
-                {
-                    if (IsUsePrivateCode) uri = ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(UpdateCodeHelper.StrToUnicode(file.SubPath) + @"/" + UpdateCodeHelper.StrToUnicode(file.FileName) + ZipFilePostfix);
-                    else uri = ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(file.SubPath + @"/" + file.FileName + ZipFilePostfix);
-                }
-                else
-                {
-                    if (IsUsePrivateCode) uri = ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(UpdateCodeHelper.StrToUnicode(file.SubPath) + @"/" + UpdateCodeHelper.StrToUnicode(file.FileName));
-                    else uri = ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(file.SubPath + @"/" + file.FileName);
-                }
+                string uri = CombineUrl(file).AbsoluteUri;
                 string dirp = filePath.Substring(0, filePath.LastIndexOf('\\'));
                 if (!Directory.Exists(dirp))
                 {
@@ -1333,17 +1330,13 @@ namespace TORREBEX.WPF.Update
                         }
                     };
                     //到服务器连接下载文件
-                    Uri uri;
+                    Uri uri = CombineUrl(file);
                     if (file.Compressed)
                     {
-                        if (IsUsePrivateCode) uri = new Uri(ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(UpdateCodeHelper.StrToUnicode(file.SubPath) + @"/" + UpdateCodeHelper.StrToUnicode(file.FileName) + ZipFilePostfix));
-                        else uri = new Uri(ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(file.SubPath + @"/" + file.FileName + ZipFilePostfix));
                         webDownload.DownloadFileAsync(uri, filePath + ZipFilePostfix);
                     }
                     else
                     {
-                        if (IsUsePrivateCode) uri = new Uri(ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(UpdateCodeHelper.StrToUnicode(file.SubPath) + @"/" + UpdateCodeHelper.StrToUnicode(file.FileName)));
-                        else uri = new Uri(ServerAddr.TrimEnd('/') + @"/" + Uri.EscapeDataString(file.SubPath + @"/" + file.FileName));
                         if (IsQuickComparison)
                             webDownload.DownloadFileAsync(uri, filePath + "." + tempNoCompressedFile);
                         else
@@ -1403,6 +1396,10 @@ namespace TORREBEX.WPF.Update
 
                     allFileDownSize += file.FileSize;
                     allFileProgress = 100L * allFileDownSize / allFileSize;
+                    if (allFileProgress == 100 && !IsQuickComparison)
+                    {
+                        WriteFileText(allFileProgress);
+                    }
                     lock (this)
                     {
                         OnProcessChanged(new ProgressChangedEventArgs(file.FileId, 100, allFileProgress));

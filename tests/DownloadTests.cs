@@ -14,28 +14,37 @@ namespace TORREBEX.WPF.Update.Tests
         {
             using (var server = new TestServer())
             {
-                server.Write("bin\\a.dll", "plain file");
-                server.Write("c.dll.a5bd49ae.zip", "package bytes");
-                server.Write("r.dll", "0123456789");
+                // Private-code names on the server; a file in the root folder has no folder part.
+                server.Write(UpdateCodeHelper.StrToUnicode(".\\bin") + "\\" + UpdateCodeHelper.StrToUnicode("a.dll"), "plain file");
+                server.Write(UpdateCodeHelper.StrToUnicode("c.dll") + ".a5bd49ae.zip", "package bytes");
+                server.Write(UpdateCodeHelper.StrToUnicode("r.dll"), "0123456789");
                 var download = TestServer.TempDir();
-                File.WriteAllText(Path.Combine(download, "r.dll"), "ABCD");
+                Directory.CreateDirectory(Path.Combine(download, "bin"));
+                File.WriteAllText(Path.Combine(download, "bin", "a.dll"), "old complete file");
+                File.WriteAllText(Path.Combine(download, "r.dll.download"), "ABCD");
                 File.WriteAllText(Path.Combine(download, "stray.txt"), "left over");
+                var work = TestServer.TempDir();
+                File.WriteAllText(Path.Combine(work, "gone.dll"), "removed on the server");
+                var removed = TestServer.Entry(5, "gone.dll", "");
+                removed.Status = FileStatus.Removed;
                 var compressed = TestServer.Entry(1, "c.dll", "c");
                 compressed.Compressed = true;
                 var updater = new WebFileUpdater
                 {
-                    ServerAddr = server.Url, DownloadPath = download + "\\", WorkingPath = TestServer.TempDir(),
+                    ServerAddr = server.Url, DownloadPath = download + "\\", WorkingPath = work, IsUsePrivateCode = true,
                     FileVersion = new FileVersion { CurrentVersion = "3.0" },
                     UpdateInfo = new WebUpdateInfo
                     {
                         Files =
                         {
                             TestServer.Entry(0, "a.dll", "a", "bin\\", ".\\bin"), compressed, TestServer.Entry(2, "r.dll", "r"),
-                            TestServer.Entry(3, "missing.dll", "m"), TestServer.Entry(4, "evil.dll", "e", "..\\..\\", ".\\")
+                            TestServer.Entry(3, "missing.dll", "m"), TestServer.Entry(4, "evil.dll", "e", "..\\..\\", ".\\"), removed
                         }
                     }
                 };
                 var messages = new ConcurrentQueue<DownMsg>();
+                var progress = new ConcurrentQueue<ProgressChangedEventArgs>();
+                updater.ProgressChanged += (s, e) => progress.Enqueue(e);
                 var df = updater.SetMultUpFile();
                 df.doSendMsg += messages.Enqueue;
                 df.StartDown(3);
@@ -48,10 +57,12 @@ namespace TORREBEX.WPF.Update.Tests
                     Assert.Equal(DownStatus.End, own.Last().Tag);
                 }
                 Assert.Equal(DownStatus.Error, messages.Last(m => m.Id == 3).Tag);
-                Assert.DoesNotContain(messages, m => m.Id == 4);
+                Assert.DoesNotContain(messages, m => m.Id == 4 || m.Id == 5);
+                Assert.Contains(progress, e => e.CurrentFileId == 5 && e.OneFileProcess == 100);
                 Assert.Equal("plain file", File.ReadAllText(Path.Combine(download, "bin", "a.dll")));
                 Assert.Equal("package bytes", File.ReadAllText(Path.Combine(download, "c.dll.a5bd49ae.zip")));
                 Assert.Equal("ABCD456789", File.ReadAllText(Path.Combine(download, "r.dll")));
+                Assert.False(File.Exists(Path.Combine(download, "r.dll.download")));
 
                 updater.WriteFileText(100);
 
@@ -61,6 +72,9 @@ namespace TORREBEX.WPF.Update.Tests
                 Assert.False(File.Exists(Path.Combine(download, "c.dll.a5bd49ae.zip")));
                 Assert.False(File.Exists(Path.Combine(download, "stray.txt")));
                 Assert.True(File.Exists(Path.Combine(download, "bin", "a.dll")));
+
+                updater.DeleteWaitFiles();
+                Assert.False(File.Exists(Path.Combine(work, "gone.dll")));
             }
         }
 

@@ -31,13 +31,15 @@ namespace TORREBEX.Tools
     }
 
     /// <summary>
-    /// 断点续传的后台下载：已下载一部分的文件用HTTP Range续传
+    /// 断点续传的后台下载：先写到文件旁的临时文件，未下完的临时文件用HTTP Range续传，下完后替换原文件
     /// </summary>
     public class DownLoadFile
     {
         public delegate void dlgSendMsg(DownMsg msg);
 
         public event dlgSendMsg doSendMsg;
+
+        private const string TempPostfix = ".download";
 
         private readonly Queue<DownItem> _items = new Queue<DownItem>();
 
@@ -87,9 +89,10 @@ namespace TORREBEX.Tools
         {
             SendMsg(item.Id, DownStatus.Start, 0);
             var path = Path.Combine(item.Folder, item.FileName);
+            var tempPath = path + TempPostfix;
             try
             {
-                long received = File.Exists(path) ? new FileInfo(path).Length : 0;
+                long received = File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
                 var request = (HttpWebRequest)WebRequest.Create(item.Url);
                 if (received > 0)
                     request.AddRange(received);
@@ -100,7 +103,7 @@ namespace TORREBEX.Tools
                     long total = received + response.ContentLength;
                     SendMsg(item.Id, DownStatus.GetLength, 100.0 * received / Math.Max(total, 1));
                     using (var input = response.GetResponseStream())
-                    using (var output = new FileStream(path, received > 0 ? FileMode.Append : FileMode.Create))
+                    using (var output = new FileStream(tempPath, received > 0 ? FileMode.Append : FileMode.Create))
                     {
                         var buffer = new byte[8192];
                         int count;
@@ -112,6 +115,8 @@ namespace TORREBEX.Tools
                         }
                     }
                 }
+                File.Delete(path);
+                File.Move(tempPath, path);
                 SendMsg(item.Id, DownStatus.End, 100);
             }
             catch (Exception)
