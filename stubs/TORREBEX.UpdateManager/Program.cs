@@ -1,6 +1,8 @@
 // Stand-in for the update manager tool (TORREBEX.UpdateManager.exe) that WebFileUpdater.Restart
-// and Updater.Restart start by the "manager" setting; the real tool can't be had. It copies the
-// downloaded files into the working folder and starts the main program again.
+// and Updater.Restart start by the "manager" setting; the real tool can't be had. It waits for the
+// updater to end, copies the downloaded files into the working folder, deletes the files named in
+// UCF_LaterDeleteFilelist.dat (current folder) and that list, empties the download folder and
+// starts the main program again.
 //   web: language downloadPath workingPath mainExe logDir versionPath quickComparison parameters [backupPath]
 //        ("?" stands for a space)
 //   T2:  language savePath scanPath mainExe logDir -- parameters...
@@ -15,6 +17,10 @@ namespace TORREBEX.UpdateManager
 {
     public static class Program
     {
+        private const string UpdaterProcessName = "TORREBEX.WPF.UpdateManager";
+
+        private const string LaterDeleteList = "UCF_LaterDeleteFilelist.dat";
+
         private static readonly string[] DownloadManifests = { "filelist.xml", "fileversion.xml", "fileversion_old.xml", "ucf_update_filelist.xml" };
 
         public static int Main(string[] args)
@@ -27,9 +33,27 @@ namespace TORREBEX.UpdateManager
             bool t2 = args.Length > 5 && args[5] == T2Constants.Delimiter;
             Func<int, string> arg = i => args.Length > i ? args[i].Replace(t2 ? T2Constants.SpaceChar : "?", " ") : "";
             string parameters = t2 ? string.Join(" ", args.Skip(6)) : arg(7);
-            // After a quick comparison the files were replaced in the working folder already.
-            if (t2 || arg(6) != "true")
+            // An update may replace the updater's own files.
+            foreach (var updater in Process.GetProcessesByName(UpdaterProcessName))
+                updater.WaitForExit();
+            // After a quick comparison the files were replaced in the working folder already,
+            // which is then the download folder too.
+            bool copy = t2 || arg(6) != "true";
+            if (copy)
                 CopyFiles(arg(1), arg(2));
+            if (File.Exists(LaterDeleteList))
+            {
+                foreach (var file in File.ReadAllLines(LaterDeleteList).Where(l => l.Length > 0).Select(l => Path.Combine(arg(2), l)))
+                    if (File.Exists(file))
+                        File.Delete(file);
+                File.SetAttributes(LaterDeleteList, FileAttributes.Normal);
+                File.Delete(LaterDeleteList);
+            }
+            if (copy)
+            {
+                Directory.Delete(arg(1), true);
+                Directory.CreateDirectory(arg(1));
+            }
             var start = new ProcessStartInfo(arg(3)) { UseShellExecute = false };
             if (parameters.Length > 0 && parameters != "null")
                 start.Arguments = parameters;
