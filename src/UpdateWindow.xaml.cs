@@ -1003,8 +1003,8 @@ namespace TORREBEX.WPF.Update
 
                 // In Files, the rows of deleteFilelist come first and the rows of updateFilelist
                 // follow in the same order, as InitUpdate lays them out. This is why the first
-                // deleteFilelist.Count rows are skipped, and why row i pairs with
-                // updateFilelist[i - deleteFilelist.Count]. Changing the row order in InitUpdate breaks this pairing.
+                // deleteFilelist.Count rows are skipped, and why row i pairs with updateFilelist[i -
+                // deleteFilelist.Count]. Changing the row order in InitUpdate breaks this pairing.
                 for (int i = 0; i < Files.Count; i++)
                 {
                     if (i < deleteFilelist.Count)
