@@ -64,7 +64,6 @@ namespace TORREBEX.WPF.Update
 
         private static void InitThreadList()
         {
-            threadList = new ArrayList();
             for (int i = 0; i < 10; i++)
             {
                 MyThread mt = new MyThread();
@@ -108,7 +107,14 @@ namespace TORREBEX.WPF.Update
         {
             while (true)
             {
-                this.w(this.o);
+                try
+                {
+                    this.w(this.o);
+                }
+                catch (System.Exception ex)
+                {
+                    TORREBEX.Log.LogHelper.LogUpgrade.LogException(ex);
+                }
                 this.T.Suspend();
             }
 
