@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Diagnostics;
 using TORREBEX.Tools;
 
@@ -69,13 +70,15 @@ namespace TORREBEX.WPF.Update
             // Computed on the calling thread before the worker starts, so BackUpPath is set by the
             // time BackUp returns.
             BackUpPath = GetBackPath();
+            // Cleared before the worker starts, so GetBackResult reports the backup as running as
+            // soon as BackUp returns.
+            IsBackUpOver = false;
                 Thread thread = new Thread(new ThreadStart(() =>
                     {
                         // 用于统计完整备份时间
                         Stopwatch sw = new Stopwatch();
                         sw.Start();
 
-                        IsBackUpOver = false;
                         // 全部 备份
                         if (BackUpInfo.BackupMode == BackupMode.Full)
                         {
@@ -134,13 +137,13 @@ namespace TORREBEX.WPF.Update
                 string directoryFilter = string.Format( @"-Log|{0}|{1}", dic.Name, di.Name);
                 // Backslashes are doubled so the names read literally in a regular expression.
                 directoryFilter = directoryFilter.Replace(@"\", @"\\");
-                // Errors are swallowed here. The worker still marks the backup over and raises the
+                // Errors are logged here. The worker still marks the backup over and raises the
                 // event.
                 CopyDir(sourcePath, BackUpPath, fileFilter, directoryFilter);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                WebFileUpdater.Log.LogException(ex);
             }
         }
 
@@ -150,6 +153,7 @@ namespace TORREBEX.WPF.Update
         /// <param name="webUpdateInfo"></param>
         private static void StartIncrementBackUp(WebUpdateInfo webUpdateInfo)
         {
+            BackCount = 0;
             for (int i = 0; i < webUpdateInfo.Files.Count; i++)
             {
                 WebUpdateFileInfo file = webUpdateInfo.Files[i];
@@ -170,9 +174,16 @@ namespace TORREBEX.WPF.Update
                 string aimFullPath = Path.Combine(aimDirectory, info.FileName);
 
                 // A file not present in the working folder has nothing to back up but still counts
-                // toward the total.
-                if (File.Exists(sourceFullPath))
-                    File.Copy(sourceFullPath, aimFullPath, true);
+                // toward the total. A file that cannot be copied is logged and also counts.
+                try
+                {
+                    if (File.Exists(sourceFullPath))
+                        File.Copy(sourceFullPath, aimFullPath, true);
+                }
+                catch (Exception ex)
+                {
+                    WebFileUpdater.Log.LogException(ex);
+                }
                 BackCount++;
 
 
@@ -204,7 +215,7 @@ namespace TORREBEX.WPF.Update
                 // assembly's own config.
                 xmldoc.Load(AppDomain.CurrentDomain.BaseDirectory + "TORREBEX.WPF.UpdateManager.exe.config");
                 XmlElement xn = xmldoc.DocumentElement;
-                foreach (XmlElement xe1 in xn)
+                foreach (XmlNode xe1 in xn)
                 {
                     if (xe1.Name.Equals("appSettings"))
                     {
@@ -321,7 +332,7 @@ namespace TORREBEX.WPF.Update
                     else
                     {
                         FileInfo fileInfo = new FileInfo(file);
-                        if (fileFilter.Contains(fileInfo.Extension)) 
+                        if (Regex.IsMatch(fileInfo.Name, fileFilter))
                             continue;
                         if (fileFilter.Contains(fileInfo.Name))
                             continue;

@@ -24,13 +24,17 @@ namespace TORREBEX.WPF.Update.Tests
             BackUpHelper.BackEndEvent += handler;
             try
             {
-                File.WriteAllText(ConfigFile, "<configuration><appSettings><add key=\"backupMode\" value=\"" + mode + "\" /><add key=\"backupPath\" value=\"" + backupName + "\" /></appSettings></configuration>");
+                File.WriteAllText(ConfigFile, "<configuration><!-- 备份 --><appSettings><add key=\"backupMode\" value=\"" + mode + "\" /><add key=\"backupPath\" value=\"" + backupName + "\" /></appSettings></configuration>");
                 BackUpHelper.BackUp(updater);
+                bool over = BackUpHelper.GetBackResult(); // UpdateWindow.UpdateDone closes at once only when true
                 if (!raised.WaitOne(mode == 0 ? 0 : 20000))
                 {
+                    Assert.True(over);
                     Assert.False(Directory.Exists(backupFolder));
                     return null;
                 }
+                Assert.False(over);
+                Assert.True(BackUpHelper.GetBackResult());
                 Thread.Sleep(500);
                 Assert.Equal(1, raisedCount); // UpdateWindow.BackClose runs once per event
                 var root = BackUpHelper.BackUpPath + Path.DirectorySeparatorChar;
@@ -48,14 +52,14 @@ namespace TORREBEX.WPF.Update.Tests
         private static WebFileUpdater Updater()
         {
             var work = TestServer.TempDir();
-            foreach (var name in new[] { "a.dll", "sub\\b.dll", "c.dll", "x.pdb", "d.dll.C#UCF_TEMP", "Log\\today.log" })
+            foreach (var name in new[] { "a.dll", "sub\\b.dll", "c.dll", "x.pdb", "d.dll.C#UCF_TEMP", "Log\\today.log", "LICENSE", "data.dat" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, name)));
                 File.WriteAllText(Path.Combine(work, name), name);
             }
             return new WebFileUpdater
             {
-                WorkingPath = work, DownloadPath = TestServer.TempDir(),
+                WorkingPath = work, DownloadPath = TestServer.TempDir(), IsQuickComparison = true,
                 UpdateInfo = new WebUpdateInfo { Files = { new WebUpdateFileInfo { FileName = "a.dll" }, new WebUpdateFileInfo { FileName = "b.dll", FilePath = "sub\\" } } }
             };
         }
@@ -63,7 +67,7 @@ namespace TORREBEX.WPF.Update.Tests
         [Fact]
         public void FullBackUpCopiesTheWorkingFolderWithoutLogPdbAndTempFiles()
         {
-            Assert.Equal(new[] { "a.dll", "c.dll", Path.Combine("sub", "b.dll") }, BackUp(1, Updater()));
+            Assert.Equal(new[] { "a.dll", "c.dll", "data.dat", "LICENSE", Path.Combine("sub", "b.dll") }, BackUp(1, Updater()));
         }
 
         [Fact]
