@@ -395,8 +395,9 @@ namespace TORREBEX.WPF.Update
                         }
                     }
                 }
-            }catch(Exception)
+            }catch(Exception ex)
             {
+                Log.WriteLog(HSLogLevel.Error, $"{Strings.AutoUpdater_GetUpdateInfoFail} : {downloadPath} {ex.Message}");
                 return null;
             }
             return updateInfo;
@@ -479,6 +480,10 @@ namespace TORREBEX.WPF.Update
                     {
                         Log.LogError("模块化更新列表存在空文件夹: " + moduleList.Modules[i].Path.Trim(' ', '\n', '\r', '\t')+@"/filelist.xml   " + ex, null);
                         continue;
+                    }
+                    finally
+                    {
+                        webClientEx.Dispose();
                     }
                   
                     var updateFileInfo = GetUpdateInfo(fileList);
@@ -670,6 +675,10 @@ namespace TORREBEX.WPF.Update
                         Log.LogError("模块化更新列表存在空文件夹: " + moduleList.Modules[i].Path.Trim(' ', '\n', '\r', '\t') + @"/filelist.xml   " + ex, null);
                         continue;
                     }
+                    finally
+                    {
+                        webClientEx.Dispose();
+                    }
 
                     var updateFileInfo = GetUpdateInfo(fileList);
                     foreach (var f in updateFileInfo.Files)
@@ -825,7 +834,7 @@ namespace TORREBEX.WPF.Update
         }
         private void SaveLaterDelete(List<WebUpdateFileInfo> filelist,string filename)
         {
-            if (filelist == null && !(filelist.Count > 0)) return;
+            if (filelist == null || !(filelist.Count > 0)) return;
             if (File.Exists(filename))
             {
                 AutoUpdater.SetNormalAttribute(filename);
@@ -856,6 +865,7 @@ namespace TORREBEX.WPF.Update
             long allFileDownSize = 0;
             long allFileProgress = 0;
             Array.ForEach(UpdateInfo.Files.ToArray(), file => allFileSize += file.FileSize);
+            // A list of only removed or empty files has no size, so its progress counts files.
            
             List<WebUpdateFileInfo> laterDeleteFiles = new List<WebUpdateFileInfo>();
             var deleteDirs = new List<string>();
@@ -895,7 +905,7 @@ namespace TORREBEX.WPF.Update
                            
                         }
                         allFileDownSize += file.FileSize;
-                        allFileProgress = 100L * allFileDownSize / allFileSize;
+                        allFileProgress = allFileSize == 0 ? 100L * (i + 1) / UpdateInfo.Files.Count : 100L * allFileDownSize / allFileSize;
                         if (allFileProgress == 100L)
                         {
                             if (!DeletefileAfterDownload)
@@ -916,7 +926,7 @@ namespace TORREBEX.WPF.Update
                         {
                             File.Move(destFilePath, destFilePath + "." + tempFileSuffix);
                             allFileDownSize += file.FileSize;
-                            allFileProgress = 100L * allFileDownSize / allFileSize;
+                            allFileProgress = allFileSize == 0 ? 100L * (i + 1) / UpdateInfo.Files.Count : 100L * allFileDownSize / allFileSize;
                             OnProcessChanged(new ProgressChangedEventArgs(file.FileId, 100, allFileProgress, ""));
                         }
                         catch (Exception)
@@ -925,7 +935,7 @@ namespace TORREBEX.WPF.Update
                                 , file.FileName), location);
                             WaitDeleteFiles.Add(file);
                             allFileDownSize += file.FileSize;
-                            allFileProgress = 100L * allFileDownSize / allFileSize;
+                            allFileProgress = allFileSize == 0 ? 100L * (i + 1) / UpdateInfo.Files.Count : 100L * allFileDownSize / allFileSize;
                             OnProcessChanged(new ProgressChangedEventArgs(file.FileId, 100, allFileProgress, ""));
                         }
                     }
@@ -993,13 +1003,15 @@ namespace TORREBEX.WPF.Update
                             else
                                 webDownload.DownloadFileAsync(uri, filePath);
                         }
-                        UpdateDetectionTimer.DetectionTimeout += () =>
+                        Action timeout = () =>
                         {
                             lastException = new Exception("更新下载进度超时");
                             autoEvent.Set();
                         };
+                        UpdateDetectionTimer.DetectionTimeout += timeout;
 
                         autoEvent.WaitOne();
+                        UpdateDetectionTimer.DetectionTimeout -= timeout;
                         webDownload.CancelAsync();
                         webDownload.Dispose();
                         UpdateDetectionTimer.Stop();
@@ -1063,7 +1075,7 @@ namespace TORREBEX.WPF.Update
                             WriteFileText(allFileProgress);
                         }
                         allFileDownSize += file.FileSize;
-                        allFileProgress = 100L * allFileDownSize / allFileSize;
+                        allFileProgress = allFileSize == 0 ? 100L * (i + 1) / UpdateInfo.Files.Count : 100L * allFileDownSize / allFileSize;
                         if (allFileProgress== 100 && !IsQuickComparison)
                         {
                             WriteFileText(allFileProgress);
@@ -1116,8 +1128,9 @@ namespace TORREBEX.WPF.Update
                 {
                     SaveLaterDelete(laterDeleteFiles, "UCF_LaterDeleteFilelist.dat");
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.LogException(ex);
                 }
             }
             if (allFileProgress != 100L)
@@ -1273,7 +1286,7 @@ namespace TORREBEX.WPF.Update
                             if (PublicM.CheckFileHash(filePath, file, UpdateInfo.DigestAlgorithm))
                             {
                                 allFileDownSize += file.FileSize;
-                                allFileProgress = 100L * allFileDownSize / allFileSize;
+                                allFileProgress = allFileSize == 0 ? 100L * (i + 1) / fileIndexs.Count : 100L * allFileDownSize / allFileSize;
                                 OnProcessChanged(new ProgressChangedEventArgs(file.FileId, 100, allFileProgress, Resources
                                     .WebFileUpdater_UpdateFiles_fileExist));
                                 continue;
@@ -1395,7 +1408,7 @@ namespace TORREBEX.WPF.Update
                     }
 
                     allFileDownSize += file.FileSize;
-                    allFileProgress = 100L * allFileDownSize / allFileSize;
+                    allFileProgress = allFileSize == 0 ? 100L * (i + 1) / fileIndexs.Count : 100L * allFileDownSize / allFileSize;
                     if (allFileProgress == 100 && !IsQuickComparison)
                     {
                         WriteFileText(allFileProgress);
@@ -1795,8 +1808,9 @@ namespace TORREBEX.WPF.Update
                 restartApp.StartInfo = startInfo;
                 restartApp.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.LogError("start main app fail: " + AppExePath + " " + ex, null);
             }
             System.Windows.Application.Current.Shutdown();
             Environment.Exit(0);
@@ -1925,7 +1939,7 @@ namespace TORREBEX.WPF.Update
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(WebUpdateInfo));
                 serializer.Serialize(stream, info);
-                buf = Encoding.UTF8.GetString(stream.GetBuffer());
+                buf = Encoding.UTF8.GetString(stream.ToArray());
             }
             return buf;
         }

@@ -160,6 +160,20 @@ namespace TORREBEX.WPF.Update.Tests
         }
 
         [Fact]
+        public void EncodedListReadsBackAsTheSameList()
+        {
+            var info = new WebUpdateInfo { DigestAlgorithm = "SM3" };
+            info.Files.AddRange(Enumerable.Range(0, 50).Select(i => TestServer.Entry(i, i + ".dll", "a", "bin\\", ".\\bin")));
+
+            var xml = WebFileUpdater.EncodeFlieList(info);
+            var read = new WebFileUpdater().GetUpdateInfo(xml);
+
+            Assert.DoesNotContain('\0', xml); // a NUL is not allowed anywhere in XML text
+            Assert.Equal("SM3", read.DigestAlgorithm);
+            Assert.Equal(info.Files.Select(f => f.FileName), read.Files.Select(f => f.FileName));
+        }
+
+        [Fact]
         public void CompressedFileUrlKeepsTheEncodedName()
         {
             var updater = new WebFileUpdater { ServerAddr = "http://localhost/upd/", IsUsePrivateCode = true };
