@@ -56,10 +56,17 @@ namespace TORREBEX.WPF.Update {
                 throw e;
             }
 
-            InitT2Updater();
+            try {
+                InitT2Updater();
+            } catch {
+                t2.Dispose();
+                throw;
+            }
         }
 
         public void Dispose() {
+            if (updater != null)
+                updater.OnReceiveFileList -= new OnRecvFileListEventHandler(updater_OnReceiveFileList);
             if (updateFileList != null) {
                 updateFileList.Clear();
                 updateFileList = null;
