@@ -27,6 +27,8 @@ namespace TORREBEX.WPF.Update
     {
         [DllImport("user32.dll", EntryPoint = "FlashWindow")]
         public static extern bool FlashWindow(IntPtr hWnd, bool bInvert);
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
         #region 字段、属性
 
         #region 国际化
@@ -295,6 +297,8 @@ namespace TORREBEX.WPF.Update
             {
                 _notifyIcon.Visible = false;
 
+                _notifyIcon.Dispose();
+
                 // A run that reached 100 overall, or processed every file, counts as finished. In
                 // that case nothing is restored.
                 if (AllFileProgress != 100 && CurrentFileIndex != UpdateFileCount)
@@ -332,7 +336,11 @@ namespace TORREBEX.WPF.Update
             }
             else
             {
-                Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(Properties.Resources.logo.ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                IntPtr hBitmap = Properties.Resources.logo.ToBitmap().GetHbitmap();
+
+                Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+
+                DeleteObject(hBitmap);
 
                 _notifyIcon.Icon = Properties.Resources.logo;
             }
@@ -366,11 +374,12 @@ namespace TORREBEX.WPF.Update
 
                 img.BeginInit();
 
+                img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+
                 img.StreamSource = istr;
 
-                // BitmapImage decodes the stream during EndInit here, because no cache option
-                // defers it. This is why the stream can be closed in finally. A decode failure
-                // returns null.
+                // With OnLoad caching BitmapImage decodes the stream during EndInit. This is why
+                // the stream can be closed in finally. A decode failure returns null.
                 img.EndInit();
 
                 return img;
@@ -414,13 +423,16 @@ namespace TORREBEX.WPF.Update
                         file = Path.GetFullPath(Path.Combine(file, theme));
                     }
 
-                    System.Xml.XmlTextReader textReader = new System.Xml.XmlTextReader(file);
+                    object loadedResource;
 
-                    // DTDs are prohibited while the skin XAML is read. Any load error is logged,
-                    // and the default look is kept.
-                    textReader.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
-                    
-                    object loadedResource = System.Windows.Markup.XamlReader.Load(textReader);
+                    using (System.Xml.XmlTextReader textReader = new System.Xml.XmlTextReader(file))
+                    {
+                        // DTDs are prohibited while the skin XAML is read. Any load error is
+                        // logged, and the default look is kept.
+                        textReader.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
+
+                        loadedResource = System.Windows.Markup.XamlReader.Load(textReader);
+                    }
                     
                     if (!Application.Current.Resources.MergedDictionaries.Contains(loadedResource))
                     {
@@ -1185,10 +1197,12 @@ namespace TORREBEX.WPF.Update
         /// <summary>
         /// Rewrites the list file from scratch, one SubPath+FileName per line, and marks it hidden.
         /// Then it empties the in-memory list, so a second call only writes entries added since.
-        /// With an empty list, the old file is removed and no new file is created.
+        /// With an empty list, as on a retry pass, the saved file is kept as it is.
         /// </summary>
         private void SaveLaterDelete(System.Collections.Generic.List<TORREBEX.Communication.T2UpdateFileInfo> filelist, string filename)
         {
+            if (filelist.Count == 0) return;
+
             if (File.Exists(filename))
             {
                 AutoUpdater.SetNormalAttribute(filename);
@@ -1327,10 +1341,6 @@ namespace TORREBEX.WPF.Update
             else
             {
 
-                // Setting DialogResult closes the window when it was shown with ShowDialog. It
-                // throws if the window was not.
-                DialogResult = false;
-
                 _flashWindow = true;
 
                 //闪烁任务栏中的窗口
@@ -1338,7 +1348,16 @@ namespace TORREBEX.WPF.Update
 
                 if (MsgBoxUtility.ShowErrorYesNo(this,string.Format("{0}\r\n{1}", Properties.Resources.tipOccurSystemError, errorInfo)))
                 {
+                    // Setting DialogResult closes the window when it was shown with ShowDialog. It
+                    // throws if the window was not.
+                    DialogResult = false;
+
                     CancelClose();
+                }
+                else
+                {
+                    // The update goes on with the next progress callback.
+                    _isPaused = false;
                 }
 
                 _flashWindow = false;
@@ -1457,9 +1476,10 @@ namespace TORREBEX.WPF.Update
 
         /// <summary>
         /// Final step of an update run, whether it succeeded or not. It marshals itself onto the UI
-        /// thread, sleeping one second first when called from a worker. It closes at once if the
-        /// backup result is already true. Otherwise it shows a backing-up notice and leaves closing
-        /// to the backup-finished handler.
+        /// thread, sleeping one second first when called from a worker. A failed run closes at once
+        /// with DialogResult false. A successful one closes at once if the backup result is already
+        /// true. Otherwise it shows a backing-up notice and leaves closing to the backup-finished
+        /// handler.
         /// </summary>
         private void UpdateDone( bool result, int errorNo = 0 )
         {
@@ -1482,7 +1502,13 @@ namespace TORREBEX.WPF.Update
                 // UpdateFileCount.
                 bool backResult = BackUpHelper.GetBackResult();
 
-                if(backResult)
+                if (!result)
+                {
+                    DialogResult = false;
+
+                    CancelClose();
+                }
+                else if(backResult)
                 {
                     this.BackClose();
                 }
