@@ -28,6 +28,8 @@ namespace TORREBEX.WPF.Update
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "FlashWindow")]
         public static extern bool FlashWindow(IntPtr hWnd, bool bInvert);
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
         #endregion
 
         /// <summary>
@@ -208,12 +210,15 @@ namespace TORREBEX.WPF.Update
                         themePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(themePath, themeConfigString));
                     }
                     // 根据路径名新建一个XML文本读取器  
-                    System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(themePath);
-                    // With no resolver, the reader does not fetch external DTDs or entities that
-                    // the theme file refers to.
-                    reader.XmlResolver = null;
-                    // 读取读取数据载入到ResourceDictionary（资源字典）对象中  
-                    object resdict = System.Windows.Markup.XamlReader.Load(reader);
+                    object resdict;
+                    using (System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(themePath))
+                    {
+                        // With no resolver, the reader does not fetch external DTDs or entities
+                        // that the theme file refers to.
+                        reader.XmlResolver = null;
+                        // 读取读取数据载入到ResourceDictionary（资源字典）对象中  
+                        resdict = System.Windows.Markup.XamlReader.Load(reader);
+                    }
                     // 将载入的资源字典添加到应用程序的资源中（即添加了数据资源，这时在窗体中如果引用了这些数据，它们立即会获取新的资源）  
                     if (!Application.Current.Resources.MergedDictionaries.Contains(resdict))
                     {
@@ -359,17 +364,30 @@ namespace TORREBEX.WPF.Update
                                 // suffix. Every entry is checked before anything is written, and a
                                 // single escaping entry rejects the whole archive.
                                 var zipPath = filePath + ".a5bd49ae.zip";
-                                if (ZipEntriesInsideFolder(zipPath, fileDir))
+                                try
                                 {
-                                    FastZip fz = new FastZip();
-                                    // Overwrites existing files, uses no confirm callback and no
-                                    // file or folder filter, and restores the entry dates stored
-                                    // in the zip.
-                                    fz.ExtractZip(zipPath, fileDir, FastZip.Overwrite.Always, null, "", "", true);
+                                    if (ZipEntriesInsideFolder(zipPath, fileDir))
+                                    {
+                                        FastZip fz = new FastZip();
+                                        // Overwrites existing files, uses no confirm callback and no
+                                        // file or folder filter, and restores the entry dates stored
+                                        // in the zip.
+                                        fz.ExtractZip(zipPath, fileDir, FastZip.Overwrite.Always, null, "", "", true);
+                                    }
+                                    else
+                                    {
+                                        log.LogException(new Exception("zip entry path is outside the target folder: " + zipPath));
+                                    }
                                 }
-                                else
+                                catch (Exception ex)
                                 {
-                                    log.LogException(new Exception("zip entry path is outside the target folder: " + zipPath));
+                                    // A missing or broken archive marks the file failed; it does not
+                                    // count as finished.
+                                    log.LogException(new Exception("extract zip fail: " + zipPath, ex));
+                                    updateFile.Comment = Properties.Resources.stateDownloadFail;
+                                    updateFile.FileStatus = UpdateState.Failed;
+                                    _successFileCount--;
+                                    return;
                                 }
                             }
                             // Runs after extraction so the manifest dates win over both the zip
@@ -584,11 +602,13 @@ namespace TORREBEX.WPF.Update
             }
             else
             {
+                IntPtr hBitmap = Properties.Resources.logo.ToBitmap().GetHbitmap();
                 this.Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                    Properties.Resources.logo.ToBitmap().GetHbitmap(),
+                    hBitmap,
                     IntPtr.Zero,
                     Int32Rect.Empty,
                     BitmapSizeOptions.FromEmptyOptions());
+                DeleteObject(hBitmap);
 
                 _notifyIcon.Icon = Properties.Resources.logo;
             }
@@ -635,7 +655,7 @@ namespace TORREBEX.WPF.Update
             //注册鼠标单击事件
             _notifyIcon.MouseClick += _notifyIcon_MouseDoubleClick;
             //添加关闭事件
-            this.Closed += (s, e) => _notifyIcon.Visible = false;
+            this.Closed += (s, e) => { _notifyIcon.Visible = false; _notifyIcon.Dispose(); };
         }
         #endregion NotifyIcon
 
