@@ -190,6 +190,8 @@ namespace TORREBEX.WPF.Update
                 // Ticks run on the window's dispatcher, so the label can be set directly.
                 this._timer.Interval = new TimeSpan(0, 0, 1);
                 this._timer.Tick += new EventHandler(_timer_Tick);
+                // Stopped on any close, so no tick closes the window a second time.
+                this.Closed += (s, e) => this._timer.Stop();
                 this._timer.Start();
             }
             #endregion
