@@ -12,7 +12,7 @@ namespace TORREBEX.WPF.Update.Tests
         // The path BackUpHelper reads; under the test host the base folder has no trailing separator.
         private static readonly string ConfigFile = AppDomain.CurrentDomain.BaseDirectory + "TORREBEX.WPF.UpdateManager.exe.config";
 
-        /// <summary>Runs a backup with the given backupMode in the program's config; returns the backed-up files, or null when no BackEndEvent came; more than one BackEndEvent fails.</summary>
+        /// <summary>Runs a backup with the given backupMode in the program's config; returns the backed-up files, or null when no BackEndEvent came; more than one BackEndEvent, or GetBackResult true before the backup is complete, fails.</summary>
         private static string[] BackUp(int mode, WebFileUpdater updater)
         {
             var original = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
@@ -27,18 +27,23 @@ namespace TORREBEX.WPF.Update.Tests
                 File.WriteAllText(ConfigFile, "<configuration><!-- 备份 --><appSettings><add key=\"backupMode\" value=\"" + mode + "\" /><add key=\"backupPath\" value=\"" + backupName + "\" /></appSettings></configuration>");
                 BackUpHelper.BackUp(updater);
                 bool over = BackUpHelper.GetBackResult(); // UpdateWindow.UpdateDone closes at once only when true
+                // The files already backed up once GetBackResult has answered; the worker may finish at any time.
+                int copiedWhenAsked = Directory.Exists(backupFolder) ? Directory.GetFiles(backupFolder, "*", SearchOption.AllDirectories).Length : 0;
                 if (!raised.WaitOne(mode == 0 ? 0 : 20000))
                 {
                     Assert.True(over);
                     Assert.False(Directory.Exists(backupFolder));
                     return null;
                 }
-                Assert.False(over);
                 Assert.True(BackUpHelper.GetBackResult());
                 Thread.Sleep(500);
                 Assert.Equal(1, raisedCount); // UpdateWindow.BackClose runs once per event
                 var root = BackUpHelper.BackUpPath + Path.DirectorySeparatorChar;
-                return Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(f => f.Substring(root.Length)).OrderBy(f => f).ToArray();
+                var files = Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(f => f.Substring(root.Length)).OrderBy(f => f).ToArray();
+                // GetBackResult is never true while the backup is unfinished.
+                if (over)
+                    Assert.Equal(files.Length, copiedWhenAsked);
+                return files;
             }
             finally
             {
