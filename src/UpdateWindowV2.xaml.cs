@@ -363,7 +363,7 @@ namespace TORREBEX.WPF.Update
                                 // A compressed file is read from the target path plus this fixed
                                 // suffix. Every entry is checked before anything is written, and a
                                 // single escaping entry rejects the whole archive.
-                                var zipPath = filePath + ".a5bd49ae.zip";
+                                var zipPath = filePath + WebUpdater.ZipFilePostfix;
                                 try
                                 {
                                     if (ZipEntriesInsideFolder(zipPath, fileDir))

@@ -1559,9 +1559,9 @@ namespace TORREBEX.WPF.Update
                         File.Move(tempfilePath, filePath);
                     }
 
-                    if (File.Exists(filePath + ".a5bd49ae.zip"))
+                    if (File.Exists(filePath + ZipFilePostfix))
                     {
-                        File.Move(filePath + ".a5bd49ae.zip", filePath + ".C#rollback_temp");
+                        File.Move(filePath + ZipFilePostfix, filePath + ".C#rollback_temp");
                     }
                     if (File.Exists(filePath + "." + tempNoCompressedFile))
                     {
