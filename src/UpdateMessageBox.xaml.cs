@@ -103,7 +103,6 @@ namespace TORREBEX.WPF.Update
             // Every case that does not throw sets this, so the beep below always has a type.
             int nMsgTitleType;
 
-            System.Windows.Media.ImageSourceConverter imageConvert = new System.Windows.Media.ImageSourceConverter();
             // Error also covers Stop and Hand, which share its value. Any other value, such as
             // None, throws.
             switch (icon)

@@ -1382,10 +1382,6 @@ namespace TORREBEX.WPF.Update
         /// </summary>
         private void WebUpdater_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            string position = "WebUpdater_ProgressChanged(sender,e )";
-
-            string msg = string.Empty;
-
             var model = Files.FirstOrDefault(m => m.FileId == e.CurrentFileId);
 
             if( model != null )

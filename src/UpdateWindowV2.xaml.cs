@@ -478,8 +478,6 @@ namespace TORREBEX.WPF.Update
         /// <param name="e">The <see cref="TORREBEX.WPF.Update.ProgressChangedEventArgs"/> instance containing the event data.</param>
         private void WebUpdater_ProgressChanged(object sender, TORREBEX.WPF.Update.ProgressChangedEventArgs e)
         {
-            string info = "WebUpdater_ProgressChanged(sender,e )";
-            string comment = string.Empty;
             // An unknown id leaves the model untouched but still updates states and totals.
             var file = Files.FirstOrDefault(m => m.FileId == e.CurrentFileId);
             if (file != null)

@@ -2002,7 +2002,6 @@ namespace TORREBEX.WPF.Update
         /// <param name="e"></param>
         protected virtual void OnProcessChanged(ProgressChangedEventArgs e)
         {
-            string location = "OnProcessChanged(ProgressChangedEventArgs e)";
             try
             {
                 ProgressChanged?.Invoke(this, e);
