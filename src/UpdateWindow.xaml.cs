@@ -286,7 +286,7 @@ namespace TORREBEX.WPF.Update
 
             _notifyIcon = new NotifyIcon { Visible = true };
 
-            _notifyIcon.MouseClick += _notifyIcon_MouseDoubleClick;
+            _notifyIcon.MouseClick += _notifyIcon_MouseClick;
 
             InitAppIcon();
 
@@ -498,7 +498,7 @@ namespace TORREBEX.WPF.Update
             }
         }
 
-        void _notifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
+        void _notifyIcon_MouseClick(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
@@ -1278,9 +1278,9 @@ namespace TORREBEX.WPF.Update
 
                         File.Move(fileName, reName);
                     }
-                    catch (Exception e1x)
+                    catch (Exception renameEx)
                     {
-                        msg = string.Format("{0}【{1}】{2}! ({3})", Properties.Resources.logRenameFile, fileName, Properties.Resources.logFail, e1x.ToString());
+                        msg = string.Format("{0}【{1}】{2}! ({3})", Properties.Resources.logRenameFile, fileName, Properties.Resources.logFail, renameEx.ToString());
 
                         log.LogWarn(msg, position);
 

@@ -568,9 +568,9 @@ namespace TORREBEX.WPF.Update
         }
         #region NotifyIcon
         /// <summary>
-        /// Wired to MouseClick despite its name, so a single left click restores the window.
+        /// A single left click restores the window.
         /// </summary>
-        private void _notifyIcon_MouseDoubleClick(object sender, System.Windows.Forms.MouseEventArgs e)
+        private void _notifyIcon_MouseClick(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             //鼠标左击事件
             if (e.Button == System.Windows.Forms.MouseButtons.Left)
@@ -651,7 +651,7 @@ namespace TORREBEX.WPF.Update
             _notifyIcon = new System.Windows.Forms.NotifyIcon();
             _notifyIcon.Visible = true;
             //注册鼠标单击事件
-            _notifyIcon.MouseClick += _notifyIcon_MouseDoubleClick;
+            _notifyIcon.MouseClick += _notifyIcon_MouseClick;
             //添加关闭事件
             this.Closed += (s, e) => { _notifyIcon.Visible = false; _notifyIcon.Dispose(); };
         }
