@@ -114,7 +114,7 @@ namespace TORREBEX.WPF.Update
                     if (dialogResult)
                         return;
                 }
-                msg = string.Format(Resources.WebFileUpdater_Update_CancelUpdate, false.GetType().Name, false);
+                msg = string.Format(Resources.WebFileUpdater_Update_CancelUpdate, typeof(bool).Name, false);
                 Log.LogWarn(msg, location);
                 throw new UpgradeException((int)ErrorCode.CancelUpdate, msg);
             }
